@@ -1,7 +1,7 @@
 using Elmerex.FlashProgrammer.Api;
 using Elmerex.FlashProgrammer.Common;
 using Elmerex.FlashProgrammer.Common.CommandLine;
-using Elmerex.FlashProgrammer.RFP.CLI.CommandLine;
+using static Elmerex.FlashProgrammer.RFP.CLI.CommandLine;
 using Elmerex.FlashProgrammer.Type;
 using System;
 using System.Collections.Generic;

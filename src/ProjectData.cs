@@ -35,7 +35,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
 
         public readonly struct ReadInfo
         {
-            public ReadInfo(uint address, int size, string fileName)
+            public ReadInfo(uint address, int size, string fileName = null)
             {
                 Address  = address;
                 Size     = size;
