@@ -58,22 +58,60 @@ namespace Elmerex.FlashProgrammer.Api
         public void Erase(IEnumerable<AddressRange> ranges) => throw new NotImplementedException();
         public void Erase(AreaType area) => throw new NotImplementedException();
         public void Write(HexBuffer data, IEnumerable<AddressRange> ranges, FlashFlags flags) => throw new NotImplementedException();
-        public void Write(HexBuffer data, AreaType area, FlashFlags flags) => throw new NotImplementedException();
         public void Verify(HexBuffer data, IEnumerable<AddressRange> ranges, FlashFlags flags) => throw new NotImplementedException();
-        public void Verify(HexBuffer data, AreaType area, FlashFlags flags = FlashFlags.None) => throw new NotImplementedException();
         public void WriteToHexBuffer(HexBuffer source, HexBuffer target, IEnumerable<AddressRange> ranges, FlashFlags flags) => throw new NotImplementedException();
         public void Read(HexBuffer data, IEnumerable<AddressRange> ranges, ReadFlags flags = ReadFlags.None) => throw new NotImplementedException();
         public void Read(HexBuffer data, AddressRange range) => throw new NotImplementedException();
-        public void Read(HexBuffer data, AreaType area) => throw new NotImplementedException();
         public void Checksum(SumTypes sumType, AddressRange range, out uint checksum) => throw new NotImplementedException();
         public void Checksum(SumTypes sumType, AreaType area, out uint checksum) => throw new NotImplementedException();
         public void HexChecksum(HexBuffer data, SumTypes sumType, AreaType area, out uint checksum) => throw new NotImplementedException();
 
-        // Security
-        public DlmStateType ReadState() => throw new NotImplementedException();
-        public void WriteState(DlmStateType state, bool useUniqueId = false) => throw new NotImplementedException();
-        public void WriteDeviceOption(HexBuffer data, OptionDataType type, WriteDeviceOptionFlags flags) => throw new NotImplementedException();
-        public bool HasStateKeyInDevice(OptionDataType keyType) => throw new NotImplementedException();
-        public void SwasRecover() => throw new NotImplementedException();
+        // Helpers that Flash.Security.cs uses too.
+
+        /// <summary>
+        /// Raises OnFlashBegin unless SuppressInformationEvent is set.
+        /// </summary>
+        internal void RaiseBegin(EventProcessType process) => throw new NotImplementedException();
+
+        /// <summary>
+        /// Raises OnFlashProgressChanged (0..100) unless suppressed; a handler result of 1 throws
+        /// RfpException(CancelApi).
+        /// </summary>
+        internal void RaiseProgress(int percent) => throw new NotImplementedException();
+
+        internal void RaiseEnd() => throw new NotImplementedException();
+        internal void RaiseAreaChanged(FlashAreaChangedEventArgs e) => throw new NotImplementedException();
+        internal void RaiseWarning(ApiWarningCode code) => throw new NotImplementedException();
+
+        /// <summary>
+        /// Asks the handler of OnQueryID for an ID; null when it cancels or nobody handles it.
+        /// </summary>
+        internal byte[] RaiseQueryID(SecurityType type, int size) => throw new NotImplementedException();
+
+        /// <summary>
+        /// One command to the simulated device: raises OnDriverSendToDevice with command byte,
+        /// address, length and data, then OnDriverRecvFromDevice with the reply, always.
+        /// </summary>
+        internal void SendCommand(byte command, uint address, int length, byte[] data, byte[] reply = null) => throw new NotImplementedException();
+
+        /// <summary>
+        /// Throws unless a device is connected.
+        /// </summary>
+        internal void RequireConnected() => throw new NotImplementedException();
+
+        /// <summary>
+        /// Stored bytes of the device memory; 0xFF where never programmed.
+        /// </summary>
+        internal byte[] ReadMemory(uint address, int size) => throw new NotImplementedException();
+
+        /// <summary>
+        /// Programs bytes: flash can only clear bits, so the result is old AND data.
+        /// </summary>
+        internal void ProgramMemory(uint address, byte[] data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// Sets every erase block that the range touches to 0xFF.
+        /// </summary>
+        internal void EraseMemory(AddressRange range) => throw new NotImplementedException();
     }
 }
