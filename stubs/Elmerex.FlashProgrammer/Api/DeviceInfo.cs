@@ -39,6 +39,11 @@ namespace Elmerex.FlashProgrammer.Api
         public SumTypes DefaultChecksumType { get; internal set; }
         public IEnumerable<SumTypes> SupportsChecksumTypes { get; internal set; } = new List<SumTypes>();
         public MemoryMap Memory { get; internal set; } = new MemoryMap();
+
+        /// <summary>
+        /// The device's clock needs; the simulated device knows them before GetDeviceInfo.
+        /// </summary>
+        internal ClockInfo Clock { get; set; } = new ClockInfo();
     }
 
     public class MemoryMap
@@ -53,6 +58,15 @@ namespace Elmerex.FlashProgrammer.Api
             return Areas.Where(a => ranges.Any(r => r.Start <= a.EndAddress && a.Address <= r.End))
                         .Select(a => a.Area)
                         .ToList();
+        }
+
+        /// <summary>
+        /// The area of that type; an area the device does not have is an error of the caller.
+        /// </summary>
+        internal MemoryAreaInfo Find(AreaType area)
+        {
+            return Areas.FirstOrDefault(a => a.Area == area)
+                ?? throw new RfpException(ResultCodes.InvalidParameter, $"The device has no {area} area");
         }
     }
 
