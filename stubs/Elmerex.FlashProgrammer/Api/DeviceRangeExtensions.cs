@@ -26,11 +26,11 @@ namespace Elmerex.FlashProgrammer.Api
             // By address, so the parts of one range come out in ascending order.
             var areas = memory.Areas.OrderBy(a => a.Address).ToList();
             var result = new List<AddressRange>();
-            foreach(var range in ranges)
+            foreach (var range in ranges)
             {
-                foreach(var area in areas)
+                foreach (var area in areas)
                 {
-                    if(AddressRangeExtensions.Intersect(range, new AddressRange(area.Address, area.EndAddress), out var part))
+                    if (AddressRangeExtensions.Intersect(range, new AddressRange(area.Address, area.EndAddress), out var part))
                     {
                         result.Add(part);
                     }
@@ -71,19 +71,19 @@ namespace Elmerex.FlashProgrammer.Api
         {
             var areas = device.Memory.Areas.ToList();
             var result = new List<AddressRange>();
-            foreach(var range in ranges)
+            foreach (var range in ranges)
             {
                 var start = range.Start;
                 var end = range.End;
                 var startArea = areas.FirstOrDefault(a => a.Address <= start && start <= a.EndAddress);
-                if(startArea != null)
+                if (startArea != null)
                 {
                     // An area without a unit is treated as byte by byte.
                     var unit = Math.Max(1u, unitOf(startArea));
                     start = startArea.Address + (start - startArea.Address) / unit * unit;
                 }
                 var endArea = areas.FirstOrDefault(a => a.Address <= end && end <= a.EndAddress);
-                if(endArea != null)
+                if (endArea != null)
                 {
                     var unit = Math.Max(1u, unitOf(endArea));
                     var widened = (ulong)endArea.Address + ((end - endArea.Address) / unit + 1) * (ulong)unit - 1;

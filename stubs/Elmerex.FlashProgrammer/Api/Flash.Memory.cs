@@ -75,7 +75,7 @@ namespace Elmerex.FlashProgrammer.Api
         {
             RequireConnected();
             CheckMemoryAccess();
-            Operate(EventProcessType.Erasing, Aligned(Locate(ranges), a => a.BlockSize), a => a.BlockSize, EraseBlock);
+            Operate(EventProcessType.Erasing, Aligned(Locate(ranges), DeviceRangeExtensions.AlignEraseUnit), a => a.BlockSize, EraseBlock);
         }
 
         public void Erase(AreaType area)
@@ -97,7 +97,7 @@ namespace Elmerex.FlashProgrammer.Api
             RequireConnected();
             CheckMemoryAccess();
             var parts = DataParts(data, ranges, flags);
-            var blocks = Aligned(parts, a => a.BlockSize);
+            var blocks = Aligned(parts, DeviceRangeExtensions.AlignEraseUnit);
             // Blocks that are blank already (e.g. after -erase in the same run) need no second
             // erase, so the erase step is left out when all of them are.
             if (!flags.HasFlag(FlashFlags.SkipErase) && blocks.SelectMany(p => p.Runs).Any(r => State.Read(r.Start, (int)r.Size).Any(b => b != 0xFF)))
@@ -106,7 +106,7 @@ namespace Elmerex.FlashProgrammer.Api
             }
             // Flash is programmed in whole write units; the bytes the file leaves out are sent as
             // 0xFF, which leaves the cell as it is.
-            Operate(EventProcessType.Programming, Aligned(parts, a => a.WriteUnit), _ => ChunkSize,
+            Operate(EventProcessType.Programming, Aligned(parts, DeviceRangeExtensions.AlignWriteUnit), _ => ChunkSize,
                 (address, size) => ProgramMemory(address, data.Read(address, size, GetDataFlags.Read)));
             if (flags.HasFlag(FlashFlags.VerifyAfterWrite))
             {
@@ -222,7 +222,7 @@ namespace Elmerex.FlashProgrammer.Api
         /// </summary>
         internal void EraseMemory(AddressRange range)
         {
-            foreach (var part in Aligned(Locate(new[] { range }), a => a.BlockSize))
+            foreach (var part in Aligned(Locate(new[] { range }), DeviceRangeExtensions.AlignEraseUnit))
             {
                 foreach (var (address, size) in part.Runs.SelectMany(r => Chunks(r, part.Area.BlockSize)))
                 {
@@ -378,29 +378,11 @@ namespace Elmerex.FlashProgrammer.Api
         }
 
         /// <summary>
-        /// Widens each run to whole units of the area and merges runs that then meet.
+        /// Widens the runs of each part to whole units of its area, merging runs that then meet.
         /// </summary>
-        private static List<Part> Aligned(List<Part> parts, Func<MemoryAreaInfo, uint> unit)
+        private List<Part> Aligned(List<Part> parts, Func<IEnumerable<AddressRange>, DeviceInfo, IEnumerable<AddressRange>> align)
         {
-            return parts.Select(p =>
-            {
-                var merged = new List<AddressRange>();
-                long size = unit(p.Area);
-                foreach (var r in p.Runs.OrderBy(r => r.Start))
-                {
-                    var start = r.Start - r.Start % size;
-                    var end = r.End + (size - 1 - r.End % size);
-                    if (merged.Count > 0 && start <= (long)merged[^1].End + 1)
-                    {
-                        merged[^1] = new AddressRange(merged[^1].Start, (uint)Math.Max(end, merged[^1].End));
-                    }
-                    else
-                    {
-                        merged.Add(new AddressRange((uint)start, (uint)end));
-                    }
-                }
-                return p with { Runs = merged };
-            }).ToList();
+            return parts.Select(p => p with { Runs = align(p.Runs, _device).ToList() }).ToList();
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace Elmerex.FlashProgrammer.Api
         public DlmStateType ReadState()
         {
             RequireTrustZone();
-            SendCommand(CmdReadState, 0, 4, null, Word((uint)State.Lifecycle));
+            SendCommand(CmdReadState, 0, 4, null, ((uint)State.Lifecycle).UIntToByte());
             return State.Lifecycle;
         }
 
@@ -35,7 +35,7 @@ namespace Elmerex.FlashProgrammer.Api
             // The unique ID only changes how the key exchange is made, not the outcome.
             Run(EventProcessType.StateTransition, new[] { state }, s =>
             {
-                SendCommand(CmdWriteState, (uint)s, useUniqueId ? 1 : 0, Word((uint)s));
+                SendCommand(CmdWriteState, (uint)s, useUniqueId ? 1 : 0, ((uint)s).UIntToByte());
                 MoveState(s);
             });
         }
@@ -277,7 +277,7 @@ namespace Elmerex.FlashProgrammer.Api
         {
             if (type == OptionDataType.SecurityPolicy)
             {
-                return Word((uint)State.Lifecycle);
+                return ((uint)State.Lifecycle).UIntToByte();
             }
             return (IsKey(type) ? State.InjectedKeys : State.Options).TryGetValue(type, out var value)
                 ? value.ToArray()
@@ -389,12 +389,5 @@ namespace Elmerex.FlashProgrammer.Api
         private static bool IsBlank(byte[] data) => data.All(b => b == 0xFF);
         private static byte[] Filled(int length, byte value) => Enumerable.Repeat(value, length).ToArray();
         private static uint ToWord(byte[] data) => data.Length >= 4 ? BinaryPrimitives.ReadUInt32LittleEndian(data) : 0xFFFFFFFF;
-
-        private static byte[] Word(uint value)
-        {
-            var bytes = new byte[4];
-            BinaryPrimitives.WriteUInt32LittleEndian(bytes, value);
-            return bytes;
-        }
     }
 }

@@ -31,16 +31,16 @@ namespace Elmerex.FlashProgrammer.Common
         {
             // Merged first, so overlapping includes do not yield the same part twice.
             var includes = include.SortAndMerge().ToList();
-            if(includes.Count == 0)
+            if (includes.Count == 0)
             {
                 return ranges.ToList();
             }
             var result = new List<AddressRange>();
-            foreach(var range in ranges)
+            foreach (var range in ranges)
             {
-                foreach(var inc in includes)
+                foreach (var inc in includes)
                 {
-                    if(Intersect(range, inc, out var part))
+                    if (Intersect(range, inc, out var part))
                     {
                         result.Add(part);
                     }
@@ -56,29 +56,29 @@ namespace Elmerex.FlashProgrammer.Common
         {
             var excludes = exclude.SortAndMerge().ToList();
             var result = new List<AddressRange>();
-            foreach(var range in ranges)
+            foreach (var range in ranges)
             {
                 // Walk the sorted excludes, cutting off what lies before each one. Long keeps the
                 // arithmetic clear of wrapping at 0 and 0xFFFFFFFF.
                 long start = range.Start;
                 long end = range.End;
-                foreach(var ex in excludes)
+                foreach (var ex in excludes)
                 {
-                    if(ex.End < start || end < ex.Start)
+                    if (ex.End < start || end < ex.Start)
                     {
                         continue;
                     }
-                    if(start < ex.Start)
+                    if (start < ex.Start)
                     {
                         result.Add(new AddressRange((uint)start, ex.Start - 1));
                     }
                     start = (long)ex.End + 1;
-                    if(start > end)
+                    if (start > end)
                     {
                         break;
                     }
                 }
-                if(start <= end)
+                if (start <= end)
                 {
                     result.Add(new AddressRange((uint)start, (uint)end));
                 }
@@ -92,11 +92,11 @@ namespace Elmerex.FlashProgrammer.Common
         public static IEnumerable<AddressRange> SortAndMerge(this IEnumerable<AddressRange> ranges)
         {
             var result = new List<AddressRange>();
-            foreach(var range in ranges.OrderBy(r => r.Start))
+            foreach (var range in ranges.OrderBy(r => r.Start))
             {
                 var last = result.Count - 1;
                 // Adjacent counts as touching: 0x00-0x0F and 0x10-0x1F are one run.
-                if(last >= 0 && range.Start <= (long)result[last].End + 1)
+                if (last >= 0 && range.Start <= (long)result[last].End + 1)
                 {
                     result[last] = new AddressRange(result[last].Start, Math.Max(result[last].End, range.End));
                 }

@@ -44,7 +44,7 @@ namespace Elmerex.FlashProgrammer.Common
         public static byte[] UIntToByte(this uint value, bool isBigEndian = false)
         {
             var bytes = new byte[4];
-            for(var i = 0; i < 4; i++)
+            for (var i = 0; i < 4; i++)
             {
                 var shift = isBigEndian ? 24 - 8 * i : 8 * i;
                 bytes[i] = (byte)(value >> shift);

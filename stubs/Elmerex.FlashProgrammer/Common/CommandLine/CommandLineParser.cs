@@ -195,7 +195,7 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
         {
             foreach (var name in names)
             {
-                _parserOptions.Add(new CommandLineOption(MainCategory, name, null, null));
+                _parserOptions.Add(new CommandLineOption(name, null, null));
             }
         }
 
@@ -251,7 +251,7 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
         /// </summary>
         public CommandLineOption Add(string name, string description = null, string displayName = null)
         {
-            var option = new CommandLineOption(this, name, description, displayName);
+            var option = new CommandLineOption(name, description, displayName);
             Options.Add(option);
             return option;
         }
@@ -279,11 +279,8 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
     /// </summary>
     public class CommandLineOption
     {
-        private readonly CommandLineCategory _category;
-
-        internal CommandLineOption(CommandLineCategory category, string name, string description, string displayName)
+        internal CommandLineOption(string name, string description, string displayName)
         {
-            _category = category;
             Name = name;
             Description = description;
             DisplayName = displayName;
@@ -329,7 +326,7 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
         /// </summary>
         public CommandLineOption Alias(string alias)
         {
-            _category.SetAliasName(Name, alias);
+            Aliases.Add(alias);
             return this;
         }
     }
