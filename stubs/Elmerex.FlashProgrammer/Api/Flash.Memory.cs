@@ -246,14 +246,21 @@ namespace Elmerex.FlashProgrammer.Api
             {
                 var expected = data.Read(address, size, GetDataFlags.Read);
                 SendCommand(CmdVerify, address, size, expected);
-                var stored = State.Read(address, size);
-                var i = Enumerable.Range(0, size).FirstOrDefault(k => stored[k] != expected[k], -1);
-                if (i >= 0)
-                {
-                    throw new RfpException(ResultCodes.VerifyError,
-                        $"Verify error at address {address + (uint)i:X8} (device {stored[i]:X2}, data {expected[i]:X2})");
-                }
+                CompareBytes(address, State.Read(address, size), expected);
             });
+        }
+
+        /// <summary>
+        /// Throws at the first byte where the device holds other than what was written.
+        /// </summary>
+        private static void CompareBytes(uint address, byte[] stored, byte[] expected)
+        {
+            var i = Enumerable.Range(0, expected.Length).FirstOrDefault(k => stored[k] != expected[k], -1);
+            if (i >= 0)
+            {
+                throw new RfpException(ResultCodes.VerifyError,
+                    $"Verify error at address {address + (uint)i:X8} (device {stored[i]:X2}, data {expected[i]:X2})");
+            }
         }
 
         /// <summary>

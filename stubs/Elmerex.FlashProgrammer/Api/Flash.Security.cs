@@ -131,11 +131,7 @@ namespace Elmerex.FlashProgrammer.Api
                     RaiseAreaChanged(new FlashAreaChangedEventArgs(k.Area, k.Range));
                     var stored = ReadMemory(k.Range.Start, k.Bytes.Length);
                     SendCommand(CmdReadUserKey, k.Range.Start, k.Bytes.Length, null, stored);
-                    var diff = Enumerable.Range(0, stored.Length).FirstOrDefault(n => stored[n] != k.Bytes[n], -1);
-                    if (diff >= 0)
-                    {
-                        throw new RfpException(ResultCodes.VerifyError, $"Verify error at address {k.Range.Start + (uint)diff:X8}");
-                    }
+                    CompareBytes(k.Range.Start, stored, k.Bytes);
                 });
                 return;
             }
