@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Elmerex.FlashProgrammer.Api;
 using Xunit;
@@ -58,6 +59,26 @@ namespace Elmerex.FlashProgrammer.RFP.CLI.Tests
                 Console.SetOut(oldOut);
                 Console.SetIn(oldIn);
             }
+        }
+
+        /// <summary>
+        /// Asserts a run succeeded, showing its output when it did not.
+        /// </summary>
+        protected static void AssertOk((int Code, string Output) result)
+        {
+            Assert.True(result.Code == 0, result.Output);
+        }
+
+        /// <summary>
+        /// One S-record line, built here by hand so the loader is checked against an independent
+        /// writer.
+        /// </summary>
+        protected static string Srec(int type, uint address, params byte[] data)
+        {
+            var size = type == 2 || type == 8 ? 3 : type == 3 || type == 7 ? 4 : 2;
+            var bytes = new[] { (byte)(size + data.Length + 1) }
+                .Concat(BitConverter.GetBytes(address).Take(size).Reverse()).Concat(data).ToArray();
+            return $"S{type}{Convert.ToHexString(bytes)}{(byte)~bytes.Sum(b => b):X2}";
         }
 
         public void Dispose()

@@ -33,11 +33,6 @@ namespace Elmerex.FlashProgrammer.RFP.CLI.Tests
             return Lines(output).SkipWhile(l => l != heading).Skip(1).TakeWhile(l => l != "").ToArray();
         }
 
-        private static void AssertOk((int Code, string Output) result)
-        {
-            Assert.True(result.Code == 0, result.Output);
-        }
-
         [Fact]
         public void ListTools_ShowsTheSimulatedToolOfEachEmulatorKind()
         {

@@ -22,15 +22,6 @@ namespace Elmerex.FlashProgrammer.RFP.CLI.Tests
         /// </summary>
         private (int Code, string Output) Rx(string args) => Run($"-d {device} -t e2 -noprogress {args}".Split(' ', StringSplitOptions.RemoveEmptyEntries));
 
-        // Records are built here by hand, so the loader is checked against an independent writer.
-        private static string Srec(int type, uint address, params byte[] data)
-        {
-            var size = type == 2 || type == 8 ? 3 : type == 3 || type == 7 ? 4 : 2;
-            var bytes = new[] { (byte)(size + data.Length + 1) }
-                .Concat(BitConverter.GetBytes(address).Take(size).Reverse()).Concat(data).ToArray();
-            return $"S{type}{Convert.ToHexString(bytes)}{(byte)~bytes.Sum(b => b):X2}";
-        }
-
         private static string Ihex(int type, int offset, params byte[] data)
         {
             var bytes = new[] { (byte)data.Length, (byte)(offset >> 8), (byte)offset, (byte)type }.Concat(data).ToArray();
@@ -43,8 +34,6 @@ namespace Elmerex.FlashProgrammer.RFP.CLI.Tests
             Assert.True(result.Code == 0, result.Output);
             return File.ReadAllBytes(P("back.bin"));
         }
-
-        private static void AssertOk((int Code, string Output) result) => Assert.True(result.Code == 0, result.Output);
 
         [Fact]
         public void SrecAndIntelHexAreProgrammedAndReadBackAsEitherFormat()

@@ -25,21 +25,12 @@ namespace Elmerex.FlashProgrammer.RFP.CLI.Tests
 
         private (int Code, string Output) Rx(string args) => Go("-d RX65x -t e2 " + args);
 
-        private static void AssertOk((int Code, string Output) result)
-        {
-            Assert.True(result.Code == 0, result.Output);
-        }
-
         /// <summary>
         /// An S-record file of S3 records, one per (address, data) pair.
         /// </summary>
         private string Mot(string name, params (uint Address, byte[] Data)[] records)
         {
-            File.WriteAllLines(P(name), records.Select(r =>
-            {
-                var bytes = new[] { (byte)(r.Data.Length + 5) }.Concat(BitConverter.GetBytes(r.Address).Reverse()).Concat(r.Data).ToArray();
-                return $"S3{Convert.ToHexString(bytes)}{(byte)~bytes.Sum(b => b):X2}";
-            }));
+            File.WriteAllLines(P(name), records.Select(r => Srec(3, r.Address, r.Data)));
             return P(name);
         }
 

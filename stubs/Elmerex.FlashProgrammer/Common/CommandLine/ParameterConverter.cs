@@ -177,17 +177,7 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
         /// </summary>
         public static uint[] ToUIntArray(this string value)
         {
-            var words = SplitList(value);
-            var result = new uint[words.Length];
-            for (int i = 0; i < words.Length; i++)
-            {
-                if (!TryParseHex(words[i], out result[i]))
-                {
-                    throw Invalid(value);
-                }
-            }
-
-            return result;
+            return ParseList<uint>(value, TryParseHex);
         }
 
         /// <summary>
@@ -195,11 +185,21 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
         /// </summary>
         public static int[] ToIntegerArray(this string value)
         {
+            return ParseList<int>(value, TryParseInteger);
+        }
+
+        private delegate bool TryParse<T>(string word, out T result);
+
+        /// <summary>
+        /// Each comma-separated word read with the parser; one bad word rejects the whole list.
+        /// </summary>
+        private static T[] ParseList<T>(string value, TryParse<T> parse)
+        {
             var words = SplitList(value);
-            var result = new int[words.Length];
+            var result = new T[words.Length];
             for (int i = 0; i < words.Length; i++)
             {
-                if (!TryParseInteger(words[i], out result[i]))
+                if (!parse(words[i], out result[i]))
                 {
                     throw Invalid(value);
                 }
