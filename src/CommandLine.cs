@@ -134,7 +134,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             main.Add(Names.DebugEnable);
 
             // alias
-            foreach (var (name, alias) in Names.ShortNames)
+            foreach (var (alias, name) in Names.ShortNames)
             {
                 main.SetAliasName(alias, name);
             }

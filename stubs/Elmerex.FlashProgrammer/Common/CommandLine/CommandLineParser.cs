@@ -257,10 +257,9 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
         }
 
         /// <summary>
-        /// Lets "-alias" stand for "-name". The option's name comes first: the program's table
-        /// maps "a" to "auto", and its loop hands over ("auto", "a").
+        /// Lets "-alias" stand for "-name", e.g. ("a", "auto").
         /// </summary>
-        public void SetAliasName(string name, string alias)
+        public void SetAliasName(string alias, string name)
         {
             Find(name).Aliases.Add(alias);
         }
