@@ -489,8 +489,8 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             {
                 var readInfo = new ProjectData.ReadInfo(item[0].ToAddress(), item[1].ToInteger(), item[2].ToFilePath());
                 // A -read-bin size must be from 1 to int.MaxValue; zero or negative sizes are
-                // rejected.
-                if (!readInfo.Size.IsInRange(1, int.MaxValue))
+                // rejected, and so is a range that runs past the 32-bit address space.
+                if (!readInfo.Size.IsInRange(1, int.MaxValue) || readInfo.Address + readInfo.Size - 1 > uint.MaxValue)
                 {
                     throw new ArgumentException(Messages.Cli.InvalidSize(item[1]));
                 }
@@ -506,13 +506,14 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             {
                 var readInfo = new ProjectData.ReadInfo(item[0].ToAddress(), item[1].ToInteger());
                 // The view size is checked before the range, so the size must be a whole number of
-                // view units (e.g. 6 fails with view size 4) and also lie from 1 to 4096.
+                // view units (e.g. 6 fails with view size 4), lie from 1 to 4096 and end within the
+                // 32-bit address space.
                 if (readInfo.Size % (int)projectData.ViewSize != 0)
                 {
                     throw new ArgumentException(Messages.Cli.InvalidSize(item[1]));
                 }
 
-                if (!readInfo.Size.IsInRange(1, 4096))
+                if (!readInfo.Size.IsInRange(1, 4096) || readInfo.Address + readInfo.Size - 1 > uint.MaxValue)
                 {
                     throw new ArgumentException(Messages.Cli.InvalidSize(item[1]));
                 }
@@ -578,9 +579,9 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
         /// <param name="projectData">Project data</param>
         private static void CheckProjectDataConsistency(ProjectData projectData)
         {
-            // Erase is never added here, so -erase (and the erase part of -auto) may be combined
-            // with any single restricted action; Program, Verify, CheckSum and CheckSumFile are
-            // added only so they count as "other" actions for the exclusive ones.
+            // Erase, Program, Verify, CheckSum, CheckSumFile and WriteToImageFile are added only so
+            // they count as "other" actions for the exclusive ones: RunFlashActions skips them when
+            // a single action runs.
             var afterEraseActions = new List<ActionType>();
 
             // An action conflicts only when it is present together with some other action; a list
@@ -588,6 +589,11 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             // because each flag adds at most one entry.
             bool IsNotSpecifiedSingly(ActionType type)
                 => afterEraseActions.Contains(type) && afterEraseActions.Any(s => s != type);
+
+            if (projectData.Erase)
+            {
+                afterEraseActions.Add(ActionType.Erase);
+            }
 
             if (projectData.Program)
             {
@@ -607,6 +613,11 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             if (projectData.CheckSumFile)
             {
                 afterEraseActions.Add(ActionType.CheckSumFile);
+            }
+
+            if (projectData.WriteToImageFile)
+            {
+                afterEraseActions.Add(ActionType.WriteToImageFile);
             }
 
             if (projectData.EraseChip)
@@ -1114,8 +1125,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
         #endregion CLI Command Names
 
         /// <summary>
-        /// Actions that are checked against each other for conflicts. Erase is declared here but
-        /// never added to that check.
+        /// Actions that are checked against each other for conflicts.
         /// </summary>
         internal enum ActionType
         {
@@ -1129,6 +1139,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             SwasRecover,
             Read,
             ReadModifyWrite,
+            WriteToImageFile,
         }
     }
 }
