@@ -192,14 +192,6 @@ namespace Elmerex.FlashProgrammer.Api
         }
 
         /// <summary>
-        /// Stored bytes of the device memory; 0xFF where never programmed.
-        /// </summary>
-        internal byte[] ReadMemory(uint address, int size)
-        {
-            return State.Read(address, size);
-        }
-
-        /// <summary>
         /// Programs bytes: flash can only clear bits, so the result is old AND data. Sends one
         /// program command per chunk.
         /// </summary>
@@ -234,7 +226,7 @@ namespace Elmerex.FlashProgrammer.Api
         private void EraseBlock(uint address, int size)
         {
             SendCommand(CmdErase, address, size, null);
-            State.Store(address, Enumerable.Repeat((byte)0xFF, size).ToArray(), false);
+            State.Store(address, Filled(size, 0xFF), false);
         }
 
         /// <summary>

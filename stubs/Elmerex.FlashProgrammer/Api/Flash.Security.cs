@@ -129,7 +129,7 @@ namespace Elmerex.FlashProgrammer.Api
                 Run(EventProcessType.Verifying, UserKeysToAccess(data), k =>
                 {
                     RaiseAreaChanged(new FlashAreaChangedEventArgs(k.Area, k.Range));
-                    var stored = ReadMemory(k.Range.Start, k.Bytes.Length);
+                    var stored = State.Read(k.Range.Start, k.Bytes.Length);
                     SendCommand(CmdReadUserKey, k.Range.Start, k.Bytes.Length, null, stored);
                     CompareBytes(k.Range.Start, stored, k.Bytes);
                 });
