@@ -490,7 +490,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
                 var readInfo = new ProjectData.ReadInfo(item[0].ToAddress(), item[1].ToInteger(), item[2].ToFilePath());
                 // A -read-bin size must be from 1 to int.MaxValue; zero or negative sizes are
                 // rejected, and so is a range that runs past the 32-bit address space.
-                if (!readInfo.Size.IsInRange(1, int.MaxValue) || readInfo.Address + readInfo.Size - 1 > uint.MaxValue)
+                if (!readInfo.Size.IsInRange(1, int.MaxValue) || readInfo.EndAddress > uint.MaxValue)
                 {
                     throw new ArgumentException(Messages.Cli.InvalidSize(item[1]));
                 }
@@ -513,7 +513,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
                     throw new ArgumentException(Messages.Cli.InvalidSize(item[1]));
                 }
 
-                if (!readInfo.Size.IsInRange(1, 4096) || readInfo.Address + readInfo.Size - 1 > uint.MaxValue)
+                if (!readInfo.Size.IsInRange(1, 4096) || readInfo.EndAddress > uint.MaxValue)
                 {
                     throw new ArgumentException(Messages.Cli.InvalidSize(item[1]));
                 }

@@ -45,6 +45,11 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             public uint Address { get; }
             public int Size { get; }
             public string FileName { get; }
+            /// <summary>
+            /// Computed as long, like Write32Info's, so a range that runs past 0xFFFFFFFF can be
+            /// refused.
+            /// </summary>
+            public long EndAddress => Address + Size - 1;
 
             /// <summary>
             /// Last address is inclusive: address 0x1000 with size 16 gives 0x1000..0x100F. A size
