@@ -279,8 +279,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
                 var line = Terminal.Query($"Main clock [MHz] ({clockInfo.InputClock.Min / 1000000.0:0.0} - {clockInfo.InputClock.Max / 1000000.0:0.0})");
                 if(line.IsNullOrWhiteSpace())
                 {
-                    // The cast is unchecked because the code lies above int's positive range.
-                    throw new RfpException(unchecked((ApiErrorCode)0xE3000001), "User Cancelled");
+                    throw new RfpException(ResultCodes.CancelApi, "User Cancelled");
                 }
 
                 // The input is in MHz and may have a fraction; for example "12.5" becomes 12500000
