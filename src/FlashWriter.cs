@@ -435,7 +435,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
                         isBlank = false;
                     }
                     Terminal.WriteLine(result ? "Blank" : "Not Blank");
-                };
+                }
             }
             else
             {
@@ -644,7 +644,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
                         Terminal.WriteLine(sumType.CheckSumSize() == 2 ? $"{deviceChecksum:X4}" : $"{deviceChecksum:X8}");
                         results.Add(deviceChecksum);
                     }
-                };
+                }
             }
             else
             {

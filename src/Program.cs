@@ -258,10 +258,9 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
 
                     if (project.ListSpeeds)
                     {
-                        BaudrateInfo recommended;
                         // Speeds are listed before the baud rate is set, since setting it would
                         // need a valid speed.
-                        resultMessage = MakeSpeedList(flash.GetBaudrateInfo(out recommended));
+                        resultMessage = MakeSpeedList(flash.GetBaudrateInfo(out _));
                         FlashWriter.DisconnectFromTool(flash, project);
                         return ExitCode.Success;
                     }

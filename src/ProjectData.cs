@@ -55,7 +55,7 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             /// Last address is inclusive: address 0x1000 with size 16 gives 0x1000..0x100F. A size
             /// of 0 wraps the end below the start.
             /// </summary>
-            public AddressRange AddressRange => new AddressRange(Address, (uint)(Address + Size - 1));
+            public AddressRange AddressRange => new AddressRange(Address, (uint)EndAddress);
         }
 
         public readonly struct Write32Info
