@@ -201,8 +201,8 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             projectData.SkipCheckAreaOver = parser.SpecifiedOption(Names.NoCheckRangeForce);
             projectData.DebugMode = parser.SpecifiedOption(Names.DebugEnable);
 
-            // Device settings variations can be found in 'device'.txt.
-            // It contains all of the variations found in device.txt, whether they are specified or not.
+            // Device settings variations can be found in Devices.xml.
+            // It contains all of the variations found in Devices.xml, whether they are specified or not.
             // It can be a duplication of a string used in the main process, but it does not affect much over the index.
             projectData.SupportedDeviceNames = deviceList.GetDeviceList().Select(s => s.NameInList);
 
@@ -582,67 +582,67 @@ namespace Elmerex.FlashProgrammer.RFP.CLI
             // Erase, Program, Verify, CheckSum, CheckSumFile and WriteToImageFile are added only so
             // they count as "other" actions for the exclusive ones: RunFlashActions skips them when
             // a single action runs.
-            var afterEraseActions = new List<ActionType>();
+            var specifiedActions = new List<ActionType>();
 
             // An action conflicts only when it is present together with some other action; a list
             // holding just that action, or not holding it at all, passes. Duplicates cannot occur
             // because each flag adds at most one entry.
             bool IsNotSpecifiedSingly(ActionType type)
-                => afterEraseActions.Contains(type) && afterEraseActions.Any(s => s != type);
+                => specifiedActions.Contains(type) && specifiedActions.Any(s => s != type);
 
             if (projectData.Erase)
             {
-                afterEraseActions.Add(ActionType.Erase);
+                specifiedActions.Add(ActionType.Erase);
             }
 
             if (projectData.Program)
             {
-                afterEraseActions.Add(ActionType.Program);
+                specifiedActions.Add(ActionType.Program);
             }
 
             if (projectData.Verify)
             {
-                afterEraseActions.Add(ActionType.Verify);
+                specifiedActions.Add(ActionType.Verify);
             }
 
             if (projectData.CheckSum)
             {
-                afterEraseActions.Add(ActionType.CheckSum);
+                specifiedActions.Add(ActionType.CheckSum);
             }
 
             if (projectData.CheckSumFile)
             {
-                afterEraseActions.Add(ActionType.CheckSumFile);
+                specifiedActions.Add(ActionType.CheckSumFile);
             }
 
             if (projectData.WriteToImageFile)
             {
-                afterEraseActions.Add(ActionType.WriteToImageFile);
+                specifiedActions.Add(ActionType.WriteToImageFile);
             }
 
             if (projectData.EraseChip)
             {
-                afterEraseActions.Add(ActionType.EraseChip);
+                specifiedActions.Add(ActionType.EraseChip);
             }
 
             if (projectData.TransitionState)
             {
-                afterEraseActions.Add(ActionType.TransitionDlm);
+                specifiedActions.Add(ActionType.TransitionDlm);
             }
 
             if (projectData.SwasRecover)
             {
-                afterEraseActions.Add(ActionType.SwasRecover);
+                specifiedActions.Add(ActionType.SwasRecover);
             }
 
             if (projectData.HasAnyReadAction)
             {
-                afterEraseActions.Add(ActionType.Read);
+                specifiedActions.Add(ActionType.Read);
             }
 
             if (projectData.HasAnyReadModifyWriteAction)
             {
-                afterEraseActions.Add(ActionType.ReadModifyWrite);
+                specifiedActions.Add(ActionType.ReadModifyWrite);
             }
 
             // Check for things like specifying "write32" and "erase-chip".
