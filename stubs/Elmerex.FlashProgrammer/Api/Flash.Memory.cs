@@ -209,20 +209,6 @@ namespace Elmerex.FlashProgrammer.Api
             }
         }
 
-        /// <summary>
-        /// Sets every erase block that the range touches to 0xFF.
-        /// </summary>
-        internal void EraseMemory(AddressRange range)
-        {
-            foreach (var part in Aligned(Locate(new[] { range }), DeviceRangeExtensions.AlignEraseUnit))
-            {
-                foreach (var (address, size) in part.Runs.SelectMany(r => Chunks(r, part.Area.BlockSize)))
-                {
-                    EraseBlock(address, size);
-                }
-            }
-        }
-
         private void EraseBlock(uint address, int size)
         {
             SendCommand(CmdErase, address, size, null);
@@ -340,10 +326,13 @@ namespace Elmerex.FlashProgrammer.Api
             foreach (var range in ranges)
             {
                 long next = range.Start;
-                foreach (var area in _device.Memory.Areas.OrderBy(a => a.Address).Where(a => a.EndAddress >= range.Start && a.Address <= range.End))
+                foreach (var area in _device.Memory.Areas.OrderBy(a => a.Address))
                 {
+                    if (!AddressRangeExtensions.Intersect(range, WholeArea(area), out var part))
+                    {
+                        continue;
+                    }
                     gap = gap < 0 && area.Address > next ? next : gap;
-                    var part = new AddressRange(Math.Max(area.Address, range.Start), Math.Min(area.EndAddress, range.End));
                     parts.Add(new Part(area, part, new List<AddressRange> { part }));
                     next = (long)part.End + 1;
                 }
@@ -360,12 +349,7 @@ namespace Elmerex.FlashProgrammer.Api
         {
             var held = data.GetDataRanges().ToList();
             return Locate(ranges)
-                .Select(p => IsFilled(p.Area, flags) ? p : p with
-                {
-                    Runs = held.Where(r => r.Start <= p.Range.End && p.Range.Start <= r.End)
-                               .Select(r => new AddressRange(Math.Max(r.Start, p.Range.Start), Math.Min(r.End, p.Range.End)))
-                               .ToList(),
-                })
+                .Select(p => IsFilled(p.Area, flags) ? p : p with { Runs = held.FilterAddress(new[] { p.Range }).ToList() })
                 .Where(p => p.Runs.Count > 0)
                 .ToList();
         }

@@ -253,7 +253,7 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
             if (value != null && value.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
             {
                 // Read as unsigned first: as int, "0xFFFFFFFF" would quietly become -1.
-                if (!uint.TryParse(value.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out uint hex) || hex > int.MaxValue)
+                if (!TryParseHex(value, out uint hex) || hex > int.MaxValue)
                 {
                     return false;
                 }
