@@ -112,6 +112,14 @@ namespace Elmerex.FlashProgrammer.RFP.CLI.Tests
         }
 
         [Fact]
+        public void Program_WithARange_LeavesTheFileBytesAroundItInTheWriteUnitErased()
+        {
+            AssertOk(Rx($"-a -file {Mot("app.mot", (0xFFF00000, Counting))} -range FFF00004,FFF0000B"));
+
+            Assert.Equal(new byte[] { 0xFF }.Concat(Counting[4..12]).Append((byte)0xFF), ReadBack(0xFFF00003, 10));
+        }
+
+        [Fact]
         public void Erase_OfARange_ClearsWholeBlocks_EraseChipClearsAll()
         {
             AssertOk(Rx("-a -data FFF07FFF 00 -data FFF08000 00 -data 100000 00"));

@@ -104,10 +104,12 @@ namespace Elmerex.FlashProgrammer.Api
             {
                 Operate(EventProcessType.Erasing, blocks, a => a.BlockSize, EraseBlock);
             }
-            // Flash is programmed in whole write units; the bytes the file leaves out are sent as
-            // 0xFF, which leaves the cell as it is.
+            // Flash is programmed in whole write units; the bytes the file leaves out, or that lie
+            // outside the ranges, are sent as 0xFF, which leaves the cell as it is.
+            using var inRanges = new HexBuffer();
+            WriteToHexBuffer(data, inRanges, ranges, flags);
             Operate(EventProcessType.Programming, Aligned(parts, DeviceRangeExtensions.AlignWriteUnit), _ => ChunkSize,
-                (address, size) => ProgramMemory(address, data.Read(address, size, GetDataFlags.Read)));
+                (address, size) => ProgramMemory(address, inRanges.Read(address, size, GetDataFlags.Read)));
             if (flags.HasFlag(FlashFlags.VerifyAfterWrite))
             {
                 VerifyParts(data, parts);
