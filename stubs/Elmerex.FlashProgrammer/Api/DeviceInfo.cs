@@ -61,6 +61,14 @@ namespace Elmerex.FlashProgrammer.Api
         }
 
         /// <summary>
+        /// The area that holds the address; null when none does.
+        /// </summary>
+        internal MemoryAreaInfo AreaAt(uint address)
+        {
+            return Areas.FirstOrDefault(a => a.Address <= address && address <= a.EndAddress);
+        }
+
+        /// <summary>
         /// The area of that type; an area the device does not have is an error of the caller.
         /// </summary>
         internal MemoryAreaInfo Find(AreaType area)

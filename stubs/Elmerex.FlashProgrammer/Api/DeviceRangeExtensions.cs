@@ -69,20 +69,19 @@ namespace Elmerex.FlashProgrammer.Api
         /// </summary>
         private static IEnumerable<AddressRange> Align(IEnumerable<AddressRange> ranges, DeviceInfo device, Func<MemoryAreaInfo, uint> unitOf)
         {
-            var areas = device.Memory.Areas.ToList();
             var result = new List<AddressRange>();
             foreach (var range in ranges)
             {
                 var start = range.Start;
                 var end = range.End;
-                var startArea = areas.FirstOrDefault(a => a.Address <= start && start <= a.EndAddress);
+                var startArea = device.Memory.AreaAt(start);
                 if (startArea != null)
                 {
                     // An area without a unit is treated as byte by byte.
                     var unit = Math.Max(1u, unitOf(startArea));
                     start = startArea.Address + (start - startArea.Address) / unit * unit;
                 }
-                var endArea = areas.FirstOrDefault(a => a.Address <= end && end <= a.EndAddress);
+                var endArea = device.Memory.AreaAt(end);
                 if (endArea != null)
                 {
                     var unit = Math.Max(1u, unitOf(endArea));

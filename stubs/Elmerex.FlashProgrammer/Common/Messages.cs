@@ -29,7 +29,7 @@ namespace Elmerex.FlashProgrammer.Common
         /// </summary>
         public static string RangeLogMessage(this Flash flash, AddressRange range)
         {
-            var area = flash.Device.Memory.Areas.FirstOrDefault(a => a.Address <= range.Start && range.Start <= a.EndAddress);
+            var area = flash.Device.Memory.AreaAt(range.Start);
             return area == null ? FormatRange(range) : $"{area.Name} ({FormatRange(range)})";
         }
 

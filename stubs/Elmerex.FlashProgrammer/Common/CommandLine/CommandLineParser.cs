@@ -53,7 +53,7 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
             _given.Clear();
             _noArguments = args.Length == 0;
 
-            var defaultOption = MainCategory.Options.FirstOrDefault(o => o.Aliases.Contains(""));
+            var defaultOption = MainCategory.Find("");
 
             for (int i = 0; i < args.Length; i++)
             {
@@ -142,7 +142,7 @@ namespace Elmerex.FlashProgrammer.Common.CommandLine
         public void ShowUsage()
         {
             string program = Assembly.GetEntryAssembly()?.GetName().Name ?? "program";
-            var defaultOption = MainCategory.Options.FirstOrDefault(o => o.Aliases.Contains(""));
+            var defaultOption = MainCategory.Find("");
             string bareWords = defaultOption == null ? "" : $" [{defaultOption.Parameters[0]} ...]";
             Terminal.WriteLine($"Usage: {program} [-option [<parameter> ...] ...]{bareWords}");
             Terminal.WriteLine();
